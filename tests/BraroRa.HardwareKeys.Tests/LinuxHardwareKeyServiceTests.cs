@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using BraroRa.Core.Vault;
 using BraroRa.Security.HardwareKeys;
+using BraroRa.Storage;
 
 namespace BraroRa.HardwareKeys.Tests;
 
@@ -95,5 +96,19 @@ public sealed class LinuxHardwareKeyServiceTests : IDisposable
         PlugIn("device.key", pin: "1234");
 
         Assert.Throws<VaultAuthenticationException>(() => Service((string?)null).Enroll("Key"));
+    }
+
+    [Fact]
+    public void A_vault_made_with_the_key_reopens_with_it_and_refuses_another_key()
+    {
+        var manager = new VaultManager();
+        var file = Path.Combine(_folder, "a.vault");
+        var service = Service();
+        manager.CreateVault(file, new VaultCreateOptions { Mode = UnlockMode.HardwareKey, HardwareKey = service.Enroll("Key") }).Dispose();
+        var withKey = new VaultFactors { HardwareSecret = credential => Service().GetSecret(credential) };
+
+        manager.OpenVault(file, withKey).Dispose();
+        PlugIn("other.key", pin: null);
+        Assert.Throws<VaultAuthenticationException>(() => manager.OpenVault(file, withKey));
     }
 }
