@@ -122,7 +122,7 @@ public static class PassphraseGenerator
         // ContentWords reports the snapped length, not the one requested, so callers see the
         // length that was actually built.
         return new GeneratedPhrase(
-            Passphrase: string.Join(' ', words),
+            Text: string.Join(' ', words),
             Bits: BitsFor(nearest),
             ContentWords: nearest);
     }

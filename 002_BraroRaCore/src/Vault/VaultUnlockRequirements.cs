@@ -1,5 +1,3 @@
-using BraroRa.Core.Crypto;
-
 namespace BraroRa.Core.Vault;
 
 /// <summary>
