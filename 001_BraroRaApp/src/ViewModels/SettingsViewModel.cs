@@ -245,7 +245,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     public PassphraseSuggestion ChangeSuggestion { get; }
     public PassphraseSuggestion UnlockChangeSuggestion { get; }
     public bool CanManageHardwareKeys => _host.Current is { IsLocked: false } session
-        && session.Unlock.Mode != UnlockMode.PassphraseOnly;
+        && session.Unlock.Mode != UnlockMode.Passphrase;
 
     public bool HasPassphrase => _host.Current is { IsLocked: false } session
         && session.Unlock.NeedsPassphrase;
@@ -280,8 +280,8 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     /// </summary>
     public IReadOnlyList<UnlockModeOption> UnlockTargets { get; } =
     [
-        new(UnlockMode.PassphraseOnly, "A passphrase on its own"),
-        new(UnlockMode.HardwareKeyOnly, "A security key on its own"),
+        new(UnlockMode.Passphrase, "A passphrase on its own"),
+        new(UnlockMode.HardwareKey, "A security key on its own"),
         new(UnlockMode.PassphraseAndHardwareKey, "A passphrase and a security key together"),
     ];
 
@@ -502,7 +502,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
         ModelState = state switch
         {
             ModelLoadState.Loading => "Loading…",
-            ModelLoadState.Ready => "Loaded on " + (_engine.EffectiveGpuLayers > 0
+            ModelLoadState.Loaded => "Loaded on " + (_engine.EffectiveGpuLayers > 0
                 ? $"GPU ({_engine.EffectiveGpuLayers} layers)" : "CPU"),
             ModelLoadState.Failed => "Failed to load",
             ModelLoadState.Unloading => "Unloading…",
@@ -515,7 +515,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
         // no model ready. Keyword matching is the fallback in the last two.
         MemoryStatus = _engine.EmbeddingsAvailable
             ? "Semantic memory on · embedding with " + _engine.EmbeddingSignature
-            : state == ModelLoadState.Ready
+            : state == ModelLoadState.Loaded
                 ? "Semantic memory limited (model is on GPU) — add a small embedding GGUF to your folder for full recall; keyword matching is used meanwhile."
                 : "Semantic memory needs a loaded model (keyword matching is used meanwhile).";
     }
@@ -692,7 +692,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
             int keys = HardwareKeys.Count;
             var now = session.Unlock.Mode switch
             {
-                UnlockMode.HardwareKeyOnly => keys == 1
+                UnlockMode.HardwareKey => keys == 1
                     ? "Your security key opens this vault."
                     : $"Any of your {keys} security keys opens this vault.",
                 UnlockMode.PassphraseAndHardwareKey => keys == 1
@@ -702,7 +702,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
             };
             // Key-only mode that still needs a passphrase means a backup passphrase is kept, and
             // it opens the vault alone.
-            return session.Unlock is { Mode: UnlockMode.HardwareKeyOnly, NeedsPassphrase: true }
+            return session.Unlock is { Mode: UnlockMode.HardwareKey, NeedsPassphrase: true }
                 ? now + " A backup passphrase also opens it on its own."
                 : now;
         }
@@ -712,11 +712,11 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     /// True when the selected way of opening the vault includes a passphrase, which is what decides
     /// whether one has to be chosen even if the key in question already has one.
     /// </summary>
-    public bool UnlockChangeWantsPassphrase => SelectedUnlockTarget?.Mode is UnlockMode.PassphraseOnly or UnlockMode.PassphraseAndHardwareKey
-        || (SelectedUnlockTarget?.Mode == UnlockMode.HardwareKeyOnly && KeepPassphraseAsBackup);
+    public bool UnlockChangeWantsPassphrase => SelectedUnlockTarget?.Mode is UnlockMode.Passphrase or UnlockMode.PassphraseAndHardwareKey
+        || (SelectedUnlockTarget?.Mode == UnlockMode.HardwareKey && KeepPassphraseAsBackup);
 
     /// <summary>True when the selected way of opening the vault can keep the passphrase as a backup.</summary>
-    public bool UnlockChangeOffersBackupPassphrase => SelectedUnlockTarget?.Mode == UnlockMode.HardwareKeyOnly;
+    public bool UnlockChangeOffersBackupPassphrase => SelectedUnlockTarget?.Mode == UnlockMode.HardwareKey;
 
     /// <summary>
     /// Everything the selected change will mean, said before it is made rather than after.
@@ -732,12 +732,12 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
             var effect = new List<string>();
             switch (target.Mode)
             {
-                case UnlockMode.PassphraseOnly:
+                case UnlockMode.Passphrase:
                     effect.Add("Only the passphrase will open this vault.");
                     if (hardwareKeys > 0)
                         effect.Add($"Your {(hardwareKeys == 1 ? "security key" : $"{hardwareKeys} security keys")} will stop opening it, and cannot be put back without setting it up again.");
                     break;
-                case UnlockMode.HardwareKeyOnly:
+                case UnlockMode.HardwareKey:
                     if (KeepPassphraseAsBackup)
                     {
                         effect.Add("Your security key will open this vault, and so will the passphrase on its own.");
@@ -753,14 +753,14 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
                     break;
                 case UnlockMode.PassphraseAndHardwareKey:
                     effect.Add("The passphrase and a security key will both be needed. Neither will open this vault alone.");
-                    if (session.Unlock is { Mode: UnlockMode.HardwareKeyOnly, NeedsPassphrase: true })
+                    if (session.Unlock is { Mode: UnlockMode.HardwareKey, NeedsPassphrase: true })
                         effect.Add("The backup passphrase will stop opening it on its own.");
                     break;
             }
 
             // A key touch is mentioned only when keys are enrolled and the target mode uses a key.
             // With several keys, all of them are asked for.
-            bool touches = hardwareKeys > 0 && target.Mode is UnlockMode.HardwareKeyOnly or UnlockMode.PassphraseAndHardwareKey;
+            bool touches = hardwareKeys > 0 && target.Mode is UnlockMode.HardwareKey or UnlockMode.PassphraseAndHardwareKey;
             if (touches)
                 effect.Add(hardwareKeys == 1
                     ? "You will be asked to touch your enrolled key."
@@ -780,13 +780,13 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
             if (_host.Current is not { IsLocked: false } session) return null;
             if (SelectedUnlockTarget is not { } target) return "Choose how you want this vault to open.";
 
-            bool keyIsAnOption = target.Mode is UnlockMode.HardwareKeyOnly or UnlockMode.PassphraseAndHardwareKey;
+            bool keyIsAnOption = target.Mode is UnlockMode.HardwareKey or UnlockMode.PassphraseAndHardwareKey;
             bool changingPassphrase = UnlockChangeNewPassphrase.Length > 0;
             // Choosing the current mode counts as no change. The exception is key-only mode where
             // the backup-passphrase choice differs from what the vault has now. Entering a new
             // passphrase turns the same mode into a passphrase change, so it is allowed.
             if (target.Mode == session.Unlock.Mode
-                && (target.Mode != UnlockMode.HardwareKeyOnly || KeepPassphraseAsBackup == session.Unlock.NeedsPassphrase))
+                && (target.Mode != UnlockMode.HardwareKey || KeepPassphraseAsBackup == session.Unlock.NeedsPassphrase))
                 if (!changingPassphrase)
                     return "This vault already opens that way.";
 
@@ -817,6 +817,67 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     /// progress.
     /// </summary>
     private bool CanChangeUnlockMode => !IsHardwareBusy && UnlockChangeBlocker == null;
+
+    /// <summary>
+    /// Rewraps the vault for the chosen way of opening it, proved with the current factors. Every
+    /// enrolled key is touched so it stays enrolled; a key mode on a vault with none enrolls one.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanChangeUnlockMode))]
+    private async Task ChangeUnlockModeAsync()
+    {
+        Message = null;
+        if (_host.Current is not { IsLocked: false } session || SelectedUnlockTarget is not { } target) return;
+        IsHardwareBusy = true;
+        HardwareKeyEnrollment? enrollment = null;
+        char[]? current = null, next = null;
+        try
+        {
+            if (target.Mode != UnlockMode.Passphrase && HardwareKeys.Count == 0)
+            {
+                HardwareStatus = "Insert the new key and touch it…";
+                enrollment = await Task.Run(() => _hardwareKeys.Enroll("Security key"));
+            }
+            if (session.Unlock.NeedsPassphrase) current = UnlockChangeCurrentPassphrase.ToCharArray();
+            if (UnlockChangeWantsPassphrase && UnlockChangeNewPassphrase.Length > 0) next = UnlockChangeNewPassphrase.ToCharArray();
+            HardwareSecretResolver? resolver = null;
+            if (HardwareKeys.Count > 0)
+            {
+                HardwareStatus = "Touch your security key to confirm…";
+                resolver = cred => _hardwareKeys.GetSecret(cred);
+            }
+            var change = new UnlockModeChange
+            {
+                Target = target.Mode,
+                NewPassphrase = next,
+                NewHardwareKey = enrollment,
+                KeepPassphraseAsBackup = target.Mode == UnlockMode.HardwareKey && KeepPassphraseAsBackup,
+            };
+            await Task.Run(() => session.ChangeUnlockMode(change, new VaultFactors { Passphrase = current, HardwareSecret = resolver }));
+            UnlockChangeCurrentPassphrase = "";
+            UnlockChangeNewPassphrase = "";
+            UnlockChangeConfirmPassphrase = "";
+            UnlockChangeSuggestion.Clear();
+            AcknowledgedUnlockChange = false;
+            RefreshHardwareKeys();
+            Message = "Changed. " + CurrentUnlockSummary;
+        }
+        catch (VaultAuthenticationException)
+        {
+            Message = "The passphrase or key was not accepted, so nothing was changed.";
+        }
+        catch (Exception e) when (e is HardwareKeyUnavailableException or InvalidOperationException or ArgumentException)
+        {
+            Message = e.Message;
+        }
+        finally
+        {
+            if (enrollment != null) CryptographicOperations.ZeroMemory(enrollment.Secret);
+            if (current != null) Array.Clear(current);
+            if (next != null) Array.Clear(next);
+            HardwareStatus = null;
+            IsHardwareBusy = false;
+        }
+    }
 
     // ---- Backup & integrity ----
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(BackUpNowCommand), nameof(VerifyIntegrityCommand))]
@@ -904,11 +965,11 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
 
         // Only corrupt entries are counted. Structural and header faults are reported only by
         // whether they are present.
-        int broken = report.Faults.Count(f => f.Kind == VaultFaultKind.RecordCorrupt);
+        int broken = report.Faults.Count(f => f.Kind == VaultFaultKind.Record);
         var parts = new List<string>();
         if (broken > 0) parts.Add($"{broken} {Plural(broken, "entry has", "entries have")} been damaged and cannot be recovered from this file.");
-        if (report.Faults.Any(f => f.Kind == VaultFaultKind.StructuralDamage)) parts.Add("The file's own structure is damaged.");
-        if (report.Faults.Any(f => f.Kind == VaultFaultKind.HeaderFellBack)) parts.Add("The vault's header is damaged; it is currently opening from its spare copy.");
+        if (report.Faults.Any(f => f.Kind == VaultFaultKind.Container)) parts.Add("The file's own structure is damaged.");
+        if (report.Faults.Any(f => f.Kind == VaultFaultKind.Header)) parts.Add("The vault's header is damaged; it is currently opening from its spare copy.");
         parts.Add("This usually means a failing drive. Restore from your most recent backup, and check it too.");
         return string.Join(" ", parts);
     }

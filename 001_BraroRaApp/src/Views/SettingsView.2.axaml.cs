@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 namespace BraroRa.App.Views;
@@ -15,7 +14,7 @@ public partial class SettingsView : UserControl
     /// them at compile time; an item without the named property shows empty text instead of
     /// failing.
     /// </summary>
-    internal static readonly FuncDataTemplate<object> DisplayNameTemplate = new((_, _) => new TextBlock
+    public static readonly FuncDataTemplate<object> DisplayNameTemplate = new((_, _) => new TextBlock
     {
         [!TextBlock.TextProperty] = new Binding("DisplayName")
     });
@@ -24,7 +23,7 @@ public partial class SettingsView : UserControl
     /// The star column takes whatever width the summary leaves, so long file names trim with an
     /// ellipsis while the summary stays whole.
     /// </summary>
-    internal static readonly FuncDataTemplate<object> FileFitTemplate = new((_, _) => new Grid
+    public static readonly FuncDataTemplate<object> FileFitTemplate = new((_, _) => new Grid
     {
         ColumnDefinitions = new ColumnDefinitions("*,Auto"),
         Children =
@@ -47,23 +46,18 @@ public partial class SettingsView : UserControl
         }
     });
 
-    internal static readonly FuncDataTemplate<object> NameTemplate = new((_, _) => new TextBlock
+    public static readonly FuncDataTemplate<object> NameTemplate = new((_, _) => new TextBlock
     {
         [!TextBlock.TextProperty] = new Binding("Name")
     });
 
-    internal static readonly FuncDataTemplate<object> LabelTemplate = new((_, _) => new TextBlock
+    public static readonly FuncDataTemplate<object> LabelTemplate = new((_, _) => new TextBlock
     {
         [!TextBlock.TextProperty] = new Binding("Label")
     });
 
-    internal static readonly FuncDataTemplate<object> DisplayTemplate = new((_, _) => new TextBlock
+    public static readonly FuncDataTemplate<object> DisplayTemplate = new((_, _) => new TextBlock
     {
         [!TextBlock.TextProperty] = new Binding("Display")
     });
-
-    public SettingsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 }
