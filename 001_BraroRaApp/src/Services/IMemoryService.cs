@@ -36,10 +36,10 @@ public interface IMemoryService
     void ForgetConversation(long conversationId);
 
     /// <summary>
-    ///   How many messages and how many characters the conversation holds,
-    ///   i.e. what <see cref="ForgetConversation"/> would permanently discard.
+    ///   How many remembered items from the conversation <see cref="ForgetConversation"/> would
+    ///   discard, and how many memories shared with all conversations it keeps.
     /// </summary>
-    (int Messages, int Characters) CountForgettable(long conversationId);
+    (int FromThisConversation, int SharedKept) CountForgettable(long conversationId);
 
     void IndexTurn(long conversationId, long messageId, MessageRole role, string text);
 
