@@ -27,11 +27,14 @@ public class App : Application
         AvaloniaXamlLoader.Load(this);
     }
 
+    /// <summary>The running app's container, once started (tests reach its session host through it).</summary>
+    internal ServiceProvider? Services { get; private set; }
+
     public override void OnFrameworkInitializationCompleted()
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var services = ConfigureServices();
+            var services = Services = ConfigureServices();
             var navigation = services.GetRequiredService<INavigationService>();
             var host = services.GetRequiredService<IVaultSessionHost>();
 
@@ -50,7 +53,8 @@ public class App : Application
                 // notice.
                 var welcome = services.GetRequiredService<WelcomeViewModel>();
                 welcome.Notice = "Something went wrong, so the vault was locked to keep it safe. Please try again.";
-                navigation.NavigateTo(welcome);
+                // Posted, so it lands after the notice-less welcome that the lock's own handler posts.
+                Dispatcher.UIThread.Post(() => navigation.NavigateTo(welcome));
             };
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>
             {

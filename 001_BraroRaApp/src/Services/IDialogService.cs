@@ -5,9 +5,10 @@ namespace BraroRa.App.Services;
 public interface IDialogService
 {
     /// <summary>
-    /// Returns a char array rather than a string, so the caller can clear the PIN after use.
+    /// Returns a char array rather than a string, so the caller can clear the PIN after use; null
+    /// when the prompt is cancelled.
     /// </summary>
-    char[] PromptForHardwareKeyPin(HardwareKeyPinRequest request);
+    char[]? PromptForHardwareKeyPin(HardwareKeyPinRequest request);
 
     /// <summary>
     /// All pickers return a nullable path; callers must handle null.

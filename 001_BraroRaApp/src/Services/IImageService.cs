@@ -18,6 +18,7 @@ public interface IImageService
     Task<Artifact> GenerateAsync(string prompt, CancellationToken ct);
 
     IReadOnlyList<Artifact> GetAll();
-    byte[] GetBytes(long id);
+    /// <summary>Null while the vault is locked.</summary>
+    byte[]? GetBytes(long id);
     void Delete(long id);
 }

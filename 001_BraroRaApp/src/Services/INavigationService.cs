@@ -4,7 +4,7 @@ namespace BraroRa.App.Services;
 
 public interface INavigationService
 {
-    ViewModelBase CurrentViewModel { get; }
+    ViewModelBase? CurrentViewModel { get; }
     /// <summary>
     /// One overload takes a view-model type, the other an existing instance.
     /// </summary>

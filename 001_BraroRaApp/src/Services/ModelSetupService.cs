@@ -58,9 +58,8 @@ public sealed class ModelSetupService : IModelSetupService
         {
             // The profile is re-read inside the update so the saved size and active model apply to
             // the settings current at write time.
-            var next = s.WithProfile(s.ProfileFor(model.FileName) with { FileSizeBytes = model.SizeBytes });
-            next.ActiveModelFileName = model.FileName;
-            return next;
+            return s.WithProfile(s.ProfileFor(model.FileName) with { FileSizeBytes = model.SizeBytes })
+                with { ActiveModelFileName = model.FileName };
         });
     }
 

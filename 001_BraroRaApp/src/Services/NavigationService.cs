@@ -8,7 +8,7 @@ namespace BraroRa.App.Services;
 /// <summary>
 /// Simple navigation service for ViewModel switching.
 /// </summary>
-public class NavigationService : ObservableObject, INavigationService
+public partial class NavigationService : ObservableObject, INavigationService
 {
     private readonly IServiceProvider _services;
 

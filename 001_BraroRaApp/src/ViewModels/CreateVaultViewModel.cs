@@ -106,7 +106,7 @@ public partial class CreateVaultViewModel : ViewModelBase
         // that fails to enroll the moment it is chosen.
         if (_hardwareKeys.IsAvailable)
         {
-            Modes.Add(new UnlockModeChoice(UnlockMode.HardwareKeyAndPassphrase,
+            Modes.Add(new UnlockModeChoice(UnlockMode.PassphraseAndHardwareKey,
                 "Passphrase and security key",
                 "Both are needed together. Someone who learns your passphrase still cannot open the vault."));
             Modes.Add(new UnlockModeChoice(UnlockMode.HardwareKey,
@@ -128,10 +128,10 @@ public partial class CreateVaultViewModel : ViewModelBase
     public string? FileName => FilePath is null ? null : Path.GetFileName(FilePath);
 
     public bool NeedsPassphrase =>
-        SelectedMode.Mode is UnlockMode.Passphrase or UnlockMode.HardwareKeyAndPassphrase;
+        SelectedMode.Mode is UnlockMode.Passphrase or UnlockMode.PassphraseAndHardwareKey;
 
     public bool NeedsHardwareKey =>
-        SelectedMode.Mode is UnlockMode.HardwareKey or UnlockMode.HardwareKeyAndPassphrase;
+        SelectedMode.Mode is UnlockMode.HardwareKey or UnlockMode.PassphraseAndHardwareKey;
 
     /// <summary>A backup passphrase is only offered when the key would otherwise be the only way in.</summary>
     public bool CanOfferBackupPassphrase => SelectedMode.Mode == UnlockMode.HardwareKey;

@@ -381,9 +381,9 @@ public partial class UnlockedViewModel : ViewModelBase, IDisposable
             if (!string.IsNullOrWhiteSpace(preferred) && preferred != _engine.ActiveBackendId)
                 await _engine.SelectBackendAsync(preferred, _host.SessionToken);
 
-            // Only embedded GGUF back-ends are given a model file from this vault; other back-ends
+            // Only GGUF back-ends are given a model file from this vault; other back-ends
             // are left as selected.
-            if (_engine.ActiveBackend.Kind == BackendKind.EmbeddedGguf)
+            if (_engine.ActiveBackend.Kind == BackendKind.Gguf)
                 await AutoLoadModelAsync();
         }
         catch (OperationCanceledException)

@@ -6,7 +6,7 @@ public partial class UnlockedView : UserControl
 {
     public UnlockedView()
     {
-        // Loads the markup, whose bindings are typed against VaultViewModel.
+        // Loads the markup, whose bindings are typed against UnlockedViewModel.
         InitializeComponent();
     }
 }
