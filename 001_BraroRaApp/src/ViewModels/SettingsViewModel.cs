@@ -361,8 +361,12 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
         RebuildStatus = "Rebuilding…";
         try
         {
+            // Progress posts its reports, so the last one can arrive after the result below; once
+            // the rebuild is over it is dropped.
             var progress = new Progress<ReindexProgress>(p =>
-                RebuildStatus = p.Total == 0 ? "Nothing to rebuild." : $"Rebuilding… {p.Done} of {p.Total}");
+            {
+                if (IsRebuildingIndex) RebuildStatus = p.Total == 0 ? "Nothing to rebuild." : $"Rebuilding… {p.Done} of {p.Total}";
+            });
             int rebuilt = await _memory.RebuildSearchIndexAsync(progress, _host.SessionToken);
             RebuildStatus = rebuilt == 0
                 ? "Nothing to rebuild — no memories are stored yet."
