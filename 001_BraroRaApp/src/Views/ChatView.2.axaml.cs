@@ -35,6 +35,11 @@ public partial class ChatView : UserControl
     private static readonly IBrush RetrievedBlue = new ImmutableSolidColorBrush(0xFF2F81F7);
     private static readonly IBrush WarningOrange = new ImmutableSolidColorBrush(0xFFE67E22);
 
+    /// <summary>The named controls the constructor wires up; assigned as they are built.</summary>
+    private ScrollViewer PanelScroll = null!;
+    private ListBox MessageList = null!;
+    private TextBox InputBox = null!;
+
     /// <summary>Builds the view: the header with the settings panel and the
     /// context meter, the message list, and the composer row.</summary>
     private void InitializeComponent()
@@ -231,6 +236,9 @@ public partial class ChatView : UserControl
             },
         };
 
+        PanelScroll = panelScroll;
+        MessageList = messageList;
+        InputBox = inputBox;
         var names = new NameScope();
         names.Register("PanelScroll", panelScroll);
         names.Register("MessageList", messageList);
@@ -358,9 +366,11 @@ public partial class ChatView : UserControl
                         },
                         new Slider
                         {
-                            [!Slider.ValueProperty] = new Binding("DraftContextSize") { Mode = BindingMode.TwoWay },
                             Minimum = 256,
+                            // Maximum is bound before Value, so the value is not clamped to the
+                            // default maximum on its way in and written back.
                             [!Slider.MaximumProperty] = new Binding("Split.ContextMaximum"),
+                            [!Slider.ValueProperty] = new Binding("DraftContextSize") { Mode = BindingMode.TwoWay },
                             TickFrequency = 256,
                             IsSnapToTickEnabled = true,
                             [AutomationProperties.NameProperty] = "Context window in tokens",
@@ -413,9 +423,9 @@ public partial class ChatView : UserControl
                         },
                         new Slider
                         {
-                            [!Slider.ValueProperty] = new Binding("DraftGpuLayers") { Mode = BindingMode.TwoWay },
                             Minimum = 0,
                             [!Slider.MaximumProperty] = new Binding("Split.GpuLayerMaximum"),
+                            [!Slider.ValueProperty] = new Binding("DraftGpuLayers") { Mode = BindingMode.TwoWay },
                             TickFrequency = 1,
                             IsSnapToTickEnabled = true,
                             [AutomationProperties.NameProperty] = "Layers to run on the GPU",

@@ -12,6 +12,11 @@ namespace BraroRa.App.Views;
 
 public partial class ChatView : UserControl
 {
+    /// <summary>A plain stack: every bubble is measured, so the list's extent is exact for auto-scroll.</summary>
+    private static Panel BuildMessagesPanel() => new StackPanel();
+
+    private static Control BuildMessageItem() => MessageBubbleTemplate.Build();
+
     /// <summary>
     /// One transcript bubble: the role and time row, the collapsible reasoning,
     /// the markdown answer, and the remember / delete actions with their confirmation row.

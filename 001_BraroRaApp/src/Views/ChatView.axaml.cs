@@ -82,9 +82,9 @@ public partial class ChatView : UserControl
 			return;
 		}
 
-		// An upward move only unpins when the extent did not shrink, because shrinking content
-		// clamps the offset upward without the reader scrolling.
-		if (e.OffsetDelta.Y < 0 && e.ExtentDelta.Y >= 0)
+		// An upward move only unpins when the extent did not shrink and the viewport did not grow,
+		// because either clamps the offset upward without the reader scrolling.
+		if (e.OffsetDelta.Y < 0 && e.ExtentDelta.Y >= 0 && e.ViewportDelta.Y <= 0)
 		{
 			// Scrolled up without the content shrinking: a step away from the bottom.
 			_stickToBottom = false;
