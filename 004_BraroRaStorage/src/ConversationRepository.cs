@@ -14,8 +14,6 @@ internal sealed class ConversationRepository(SqliteConnection connection, Secure
 
     public IReadOnlyList<Conversation> GetAll() => Load<ConversationRow>(Conversations).Select(r => r.Conversation).ToList();
 
-    public Conversation? Get(long id) => Find<ConversationRow>(Conversations, id)?.Conversation;
-
     public Conversation Create(string title, string? persona, string? personaName)
     {
         var now = DateTimeOffset.UtcNow;

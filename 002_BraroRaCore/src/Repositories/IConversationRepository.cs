@@ -6,8 +6,6 @@ public interface IConversationRepository
 {
     IReadOnlyList<Conversation> GetAll();
 
-    Conversation? Get(long id);
-
     Conversation Create(string title, string? persona, string? personaName);
 
     /// <summary>Saves the title, persona name and settings of an existing conversation.</summary>
