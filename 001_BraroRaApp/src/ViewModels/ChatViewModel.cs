@@ -121,7 +121,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
             context = MemoryContext.Empty;
         }
         var visible = Fit(history, plan.Room - context.BlockTokens);
-        ShowMeter(plan.System, context, visible.Sum(m => Tokens(m.Content)) + Tokens(text), plan.Context);
+        ShowMeter(plan.System, context, visible.Sum(m => MemoryService.Tokens(m.Content)) + MemoryService.Tokens(text), plan.Context);
 
         var turns = new List<ChatTurn> { new(MessageRole.System, SystemPrompt(context.Block)) };
         turns.AddRange(visible.Select(m => new ChatTurn(m.Role, m.Content)));
@@ -405,7 +405,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
         var plan = Plan(Profile(session.Settings.Get()), "");
         var context = _memory.PreviewContext(_conversation.Id, plan.Budget);
         var history = session.Conversations.GetMessages(_conversation.Id).Where(m => m.Role != MessageRole.System).ToList();
-        ShowMeter(plan.System, context, Fit(history, plan.Room - context.BlockTokens).Sum(m => Tokens(m.Content)), plan.Context);
+        ShowMeter(plan.System, context, Fit(history, plan.Room - context.BlockTokens).Sum(m => MemoryService.Tokens(m.Content)), plan.Context);
     }
 
     private void ShowMeter(int system, MemoryContext context, int history, int contextSize)
@@ -438,8 +438,8 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
             ? _engine.ActiveContextSize
             : _conversation.Settings?.ContextSize ?? profile.ContextSize;
         var reply = Math.Min(_conversation.Settings?.MaxTokens ?? profile.MaxTokens, context / 4);
-        var system = Tokens(SystemPrompt(""));
-        var room = Math.Max(0, context - reply - system - Tokens(userText));
+        var system = MemoryService.Tokens(SystemPrompt(""));
+        var room = Math.Max(0, context - reply - system - MemoryService.Tokens(userText));
         return (context, system, room, room / 3);
     }
 
@@ -457,14 +457,11 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
     private static List<Message> Fit(IReadOnlyList<Message> history, int tokens)
     {
         var start = history.Count;
-        for (var used = 0; start > 0 && (used += Tokens(history[start - 1].Content)) <= tokens; start--)
+        for (var used = 0; start > 0 && (used += MemoryService.Tokens(history[start - 1].Content)) <= tokens; start--)
         {
         }
         return history.Skip(start).ToList();
     }
-
-    /// <summary>About four characters a token, rounded up.</summary>
-    private static int Tokens(string text) => (text.Length + 3) / 4;
 
     private ChatMessageViewModel Bubble(Message m, bool remembered)
     {
