@@ -1,44 +1,17 @@
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using BraroRa.App.Services;
 using BraroRa.App.ViewModels;
 using BraroRa.Core.Domain;
 using BraroRa.Core.Inference;
 using BraroRa.Core.Settings;
-using BraroRa.Core.Vault;
 using BraroRa.Stubs.TinyGguf;
 
 namespace BraroRa.App.Tests;
 
 /// <summary>The chat, the new-conversation form and the persona screen over the App's registration and a real vault.</summary>
-public sealed class ChatTests : IDisposable
+public sealed class ChatTests : VaultTestBase
 {
-    private const string Passphrase = "chat tests passphrase";
-    private readonly string _folder = Directory.CreateTempSubdirectory("braro-chat-").FullName;
-    private readonly ServiceProvider _services = App.ConfigureServices();
-    private readonly IVaultSessionHost _host;
-    private readonly IInferenceRouter _engine;
-
-    public ChatTests()
-    {
-        _host = _services.GetRequiredService<IVaultSessionHost>();
-        _engine = _services.GetRequiredService<IInferenceRouter>();
-        _host.SetSession(_services.GetRequiredService<IVaultManager>().CreateVault(VaultPath,
-            new VaultCreateOptions { Mode = UnlockMode.Passphrase, Passphrase = Passphrase.ToCharArray() }));
-    }
-
-    private string VaultPath => Path.Combine(_folder, "diary.vault");
-    private IVaultSession Session => _host.Current!;
-
-    public void Dispose()
-    {
-        _engine.UnloadAsync().Wait();
-        _host.Lock();
-        _services.Dispose();
-        Directory.Delete(_folder, true);
-    }
-
     [AvaloniaFact]
     public async Task Sent_message_gets_a_stored_reply_that_is_there_after_reopening()
     {
@@ -50,9 +23,7 @@ public sealed class ChatTests : IDisposable
         var stored = Session.Conversations.GetMessages(Session.Conversations.GetAll()[0].Id);
         Assert.Equal([MessageRole.User, MessageRole.Assistant], stored.Select(m => m.Role));
         Assert.Equal(stored.Select(m => m.Content), chat.Messages.Select(m => m.Answer));
-        _host.Lock();
-        _host.SetSession(_services.GetRequiredService<IVaultManager>().OpenVault(VaultPath,
-            VaultFactors.FromPassphrase(Passphrase.ToCharArray())));
+        Reopen(VaultPath);
         using var reopened = Chat();
         Assert.Equal(stored.Select(m => m.Content), reopened.Messages.Select(m => m.Answer));
     }
@@ -88,7 +59,7 @@ public sealed class ChatTests : IDisposable
 
         var request = Assert.Single(recorder.Requests);
         Assert.Equal((0.2f, 0.9f, 8), (request.Temperature, request.TopP, request.MaxTokens));
-        Assert.Equal(1024, _engine.ActiveContextSize);
+        Assert.Equal(1024, Engine.ActiveContextSize);
         Assert.Equal(new ConversationSettings { Temperature = 0.2f, MaxTokens = 8, ContextSize = 1024 },
             Session.Conversations.GetAll()[0].Settings);
     }
@@ -163,28 +134,16 @@ public sealed class ChatTests : IDisposable
     /// <summary>A chat on the tiny model: short replies, no distilling, so a test ends with its reply.</summary>
     private async Task<ChatViewModel> ChatWithModel(IConversationGenerationService? generations = null)
     {
-        var (path, _) = TinyGgufWriter.WriteModels(_folder);
         var settings = Session.Settings.Get() with { ActiveModelFileName = TinyGgufWriter.ChatFileName, AutoRememberFacts = false };
         Session.Settings.Save(settings.WithProfile(new ModelProfile { ModelFileName = TinyGgufWriter.ChatFileName, ContextSize = 512, MaxTokens = 24 }));
-        await _engine.LoadAsync(new ModelInfo(TinyGgufWriter.ChatFileName, path, new FileInfo(path).Length),
-            new ModelLoadParams { ContextSize = 512 }, CancellationToken.None);
+        await LoadTinyModel(512);
         Session.Conversations.Create("Day one", "You are kind.", "Friend");
         return Chat(generations);
     }
 
     private ChatViewModel Chat(IConversationGenerationService? generations = null) =>
-        new(_host, _engine, _services.GetRequiredService<IMemoryService>(),
+        new(_host, Engine, _services.GetRequiredService<IMemoryService>(),
             generations ?? _services.GetRequiredService<IConversationGenerationService>(), Session.Conversations.GetAll()[0]);
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 600 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-        Assert.True(done());
-    }
 
     /// <summary>Passes everything to the App's own service and keeps the requests it was given.</summary>
     private sealed class RecordingGenerations(IConversationGenerationService inner) : IConversationGenerationService

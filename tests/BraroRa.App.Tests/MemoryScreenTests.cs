@@ -1,35 +1,14 @@
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using BraroRa.App.Services;
 using BraroRa.App.ViewModels;
-using BraroRa.Core.Inference;
-using BraroRa.Core.Vault;
 
 namespace BraroRa.App.Tests;
 
 /// <summary>The memory screen through the real MemoryViewModel on real vaults in a temp folder.</summary>
-public sealed class MemoryScreenTests : IDisposable
+public sealed class MemoryScreenTests : VaultTestBase
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("braro-memscreen-").FullName;
-    private readonly ServiceProvider _services = App.ConfigureServices();
-    private readonly IVaultSessionHost _host;
     private readonly PickedPaths _dialogs = new();
-
-    public MemoryScreenTests()
-    {
-        _host = _services.GetRequiredService<IVaultSessionHost>();
-        _host.SetSession(NewVault("one"));
-    }
-
-    private IVaultSession Session => _host.Current!;
-
-    public void Dispose()
-    {
-        _host.Lock();
-        _services.Dispose();
-        Directory.Delete(_folder, true);
-    }
 
     [AvaloniaFact]
     public async Task Pinned_memories_are_searched_edited_shared_and_deleted_after_a_confirm()
@@ -100,31 +79,4 @@ public sealed class MemoryScreenTests : IDisposable
     }
 
     private MemoryViewModel Screen() => new(_services.GetRequiredService<IMemoryService>(), _dialogs);
-
-    private IVaultSession NewVault(string name) =>
-        _services.GetRequiredService<IVaultManager>().CreateVault(Path.Combine(_folder, name + ".vault"),
-            new VaultCreateOptions { Mode = UnlockMode.Passphrase, Passphrase = "memory screen passphrase".ToCharArray() });
-
-    internal static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(done());
-    }
-}
-
-/// <summary>Answers every file picker with one chosen path, as a person picking it would.</summary>
-internal sealed class PickedPaths : IDialogService
-{
-    public string? Path { get; set; }
-    public char[]? PromptForHardwareKeyPin(HardwareKeyPinRequest request) => null;
-    public Task<string?> PickNewVaultPathAsync(string suggestedBaseName) => Task.FromResult(Path);
-    public Task<string?> PickExistingVaultPathAsync() => Task.FromResult(Path);
-    public Task<string?> PickFolderAsync(string title) => Task.FromResult(Path);
-    public Task<string?> PickArchiveSavePathAsync(string suggestedBaseName) => Task.FromResult(Path);
-    public Task<string?> PickArchiveOpenPathAsync() => Task.FromResult(Path);
-    public Task<string?> PickBackupSavePathAsync(string suggestedBaseName) => Task.FromResult(Path);
 }

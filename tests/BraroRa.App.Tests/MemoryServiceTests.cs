@@ -2,37 +2,17 @@ using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using BraroRa.App.Services;
 using BraroRa.Core.Domain;
-using BraroRa.Core.Inference;
 using BraroRa.Core.Retrieval;
 using BraroRa.Core.Vault;
-using BraroRa.Stubs.TinyGguf;
 
 namespace BraroRa.App.Tests;
 
 /// <summary>The memory layer through the App's registration, on real vaults in a temp folder.</summary>
-public sealed class MemoryServiceTests : IDisposable
+public sealed class MemoryServiceTests : VaultTestBase
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("braro-memory-").FullName;
-    private readonly ServiceProvider _services = App.ConfigureServices();
-    private readonly IVaultSessionHost _host;
     private readonly IMemoryService _memory;
 
-    public MemoryServiceTests()
-    {
-        _host = _services.GetRequiredService<IVaultSessionHost>();
-        _memory = _services.GetRequiredService<IMemoryService>();
-        _host.SetSession(NewVault("one"));
-    }
-
-    private IVaultSession Session => _host.Current!;
-
-    public void Dispose()
-    {
-        _services.GetRequiredService<IInferenceRouter>().UnloadAsync().Wait();
-        _host.Lock();
-        _services.Dispose();
-        Directory.Delete(_folder, true);
-    }
+    public MemoryServiceTests() => _memory = _services.GetRequiredService<IMemoryService>();
 
     [AvaloniaFact]
     public async Task Pinned_memory_reaches_the_block_and_the_figures_stay_within_the_budget()
@@ -109,10 +89,7 @@ public sealed class MemoryServiceTests : IDisposable
     [AvaloniaFact]
     public async Task With_the_tiny_model_the_rebuild_reports_progress_and_gibberish_stores_nothing()
     {
-        var engine = _services.GetRequiredService<IInferenceRouter>();
-        var (path, _) = TinyGgufWriter.WriteModels(_folder);
-        await engine.LoadAsync(new ModelInfo(TinyGgufWriter.ChatFileName, path, new FileInfo(path).Length),
-            new ModelLoadParams { ContextSize = 1024 }, CancellationToken.None);
+        await LoadTinyModel(1024);
         var day = Session.Conversations.Create("Day one", null, null);
         Session.Memories.Add(MemoryKind.ChatMemory, "Ana visits on Sunday", day.Id, false);
         Session.Memories.Add(MemoryKind.Manual, "Likes tea", day.Id, false);
@@ -120,7 +97,7 @@ public sealed class MemoryServiceTests : IDisposable
 
         Assert.Equal(2, await _memory.RebuildSearchIndexAsync(progress, CancellationToken.None));
         Assert.Equal([new(0, 2), new(1, 2), new(2, 2)], progress);
-        Assert.All(Session.Memories.GetVectors(), v => Assert.Equal(engine.EmbeddingSignature, v.Signature));
+        Assert.All(Session.Memories.GetVectors(), v => Assert.Equal(Engine.EmbeddingSignature, v.Signature));
 
         Session.Conversations.AddMessage(day.Id, MessageRole.User, "My brother Tom moved to Lisbon.");
         Session.Conversations.AddMessage(day.Id, MessageRole.Assistant, "How exciting!");
@@ -138,10 +115,6 @@ public sealed class MemoryServiceTests : IDisposable
         Assert.Equal(RelevanceVerdict.None, MemoryService.ParseVerdict("keep: none", 3));
         Assert.Equal(RelevanceVerdict.Unreadable, MemoryService.ParseVerdict("q#]x7 KEEP zz", 3));
     }
-
-    private IVaultSession NewVault(string name) =>
-        _services.GetRequiredService<IVaultManager>().CreateVault(Path.Combine(_folder, name + ".vault"),
-            new VaultCreateOptions { Mode = UnlockMode.Passphrase, Passphrase = "memory tests passphrase".ToCharArray() });
 
     private sealed class Reports : List<ReindexProgress>, IProgress<ReindexProgress>
     {

@@ -14,31 +14,9 @@ namespace BraroRa.App.Tests;
 /// The settings screen through the real SettingsViewModel on a real vault. Key changes use the
 /// stand-in key of stubs/fido2 (LD_LIBRARY_PATH=stubs/fido2/out).
 /// </summary>
-public sealed class SettingsTests : IDisposable
+public sealed class SettingsTests : VaultTestBase
 {
-    private const string Passphrase = "settings passphrase";
-    private readonly string _folder = Directory.CreateTempSubdirectory("braro-settings-").FullName;
-    private readonly ServiceProvider _services = App.ConfigureServices();
-    private readonly IVaultSessionHost _host;
     private readonly PickedPaths _dialogs = new();
-
-    public SettingsTests()
-    {
-        _host = _services.GetRequiredService<IVaultSessionHost>();
-        _host.SetSession(Manager.CreateVault(VaultPath,
-            new VaultCreateOptions { Mode = UnlockMode.Passphrase, Passphrase = Passphrase.ToCharArray() }));
-    }
-
-    private string VaultPath => Path.Combine(_folder, "diary.vault");
-    private IVaultSession Session => _host.Current!;
-    private IVaultManager Manager => _services.GetRequiredService<IVaultManager>();
-
-    public void Dispose()
-    {
-        _host.Lock();
-        _services.Dispose();
-        Directory.Delete(_folder, true);
-    }
 
     [DllImport("libc", EntryPoint = "setenv")]
     private static extern int SetEnv(string name, string value, int overwrite);
@@ -97,8 +75,7 @@ public sealed class SettingsTests : IDisposable
             damage.CommandText = "UPDATE messages SET data_enc = zeroblob(48)";
             damage.ExecuteNonQuery();
         }
-        _host.Lock();
-        _host.SetSession(Manager.OpenVault(_dialogs.Path, VaultFactors.FromPassphrase(Passphrase.ToCharArray())));
+        Reopen(_dialogs.Path);
         using var backup = Settings();
         await backup.VerifyIntegrityCommand.ExecuteAsync(null);
         Assert.StartsWith("1 entry has been damaged", backup.IntegrityStatus);
@@ -111,8 +88,7 @@ public sealed class SettingsTests : IDisposable
             (settings.IdleMinutes, settings.AutoRememberFacts) = (7, false);
         Assert.Equal(TimeSpan.FromMinutes(7), _host.IdleTimeout);
 
-        _host.Lock();
-        _host.SetSession(Manager.OpenVault(VaultPath, VaultFactors.FromPassphrase(Passphrase.ToCharArray())));
+        Reopen(VaultPath);
         using var reopened = Settings();
         Assert.Equal((7, false), (Session.Settings.Get().IdleTimeoutMinutes, reopened.AutoRememberFacts));
     }
