@@ -3,6 +3,9 @@ using Avalonia.Headless;
 using BraroRa.App.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestAppBuilder))]
+// One app and dispatcher for the whole run: a reply or an embedding still finishing on a worker thread
+// between tests then posts to that dispatcher instead of catching it while it is being reset.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace BraroRa.App.Tests;
 
