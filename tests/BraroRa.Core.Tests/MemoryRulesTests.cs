@@ -44,6 +44,14 @@ public class MemoryRulesTests
              MarkdownBlockKind.Rule, MarkdownBlockKind.Paragraph],
             blocks.Select(b => b.Kind));
         Assert.Equal(2, blocks[1].Items!.Count);
+
+        var step = MarkdownBlocks.Parse("1. Run it:\n   ```\n   make\n   ```\n2. Done");
+        Assert.Equal(
+            [MarkdownBlockKind.List, MarkdownBlockKind.Code, MarkdownBlockKind.List],
+            step.Select(b => b.Kind));
+        Assert.Equal("Run it:", Assert.Single(step[0].Items!).Text);
+        Assert.Equal("make", step[1].Text.Trim());
+        Assert.Equal(2, Assert.Single(step[2].Items!).Number);
     }
 
     [Fact]

@@ -250,8 +250,10 @@ public static class MarkdownBlocks
                 continue;
             }
 
-            // A continuation line that's indented past the marker belongs to the item above it.
-            if (items.Count > 0 && (IndentOf(line) > 0 || !StartsNewBlock(line)))
+            // A continuation line that's indented past the marker belongs to the item above it. A
+            // fence, even an indented one, ends the list so its code is read as a code block.
+            if (items.Count > 0 && !line.TrimStart().StartsWith("```", StringComparison.Ordinal)
+                && (IndentOf(line) > 0 || !StartsNewBlock(line)))
             {
                 // Continuation text joins the previous item with a single space. Unindented text
                 // also continues unless it starts another block.
