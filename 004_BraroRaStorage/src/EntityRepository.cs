@@ -66,6 +66,7 @@ internal sealed class EntityRepository : IEntityRepository
 
     private List<Row> LoadRows(long conversationId)
     {
+        EnsureUnlocked();
         var rows = new List<Row>();
         using var read = _connection.CreateCommand();
         read.CommandText = "SELECT id, data_enc FROM entities WHERE conversation_id = @c;";

@@ -395,17 +395,22 @@ internal sealed class VaultSession : IVaultSession
         var current = new VaultFactors { Passphrase = currentPassphrase, HardwareSecret = hardwareSecret };
         RequireCurrentFactors(current);
 
-        for (var i = 0; i < _header.Slots.Count; i++)
+        // The slots are rewrapped into a copy, so a key that fails partway leaves the live header
+        // as it was.
+        var slots = new List<KeySlot>(_header.Slots);
+        for (var i = 0; i < slots.Count; i++)
         {
-            var slot = _header.Slots[i];
+            var slot = slots[i];
             if (!slot.UsesPassphrase) continue;
             // Passphrase-only slots are created fresh; combined slots are rewrapped with their own
             // key secret so the key stays enrolled. Slots that use only a key are left as they
             // are.
-            _header.Slots[i] = slot.Type == "passphrase"
+            slots[i] = slot.Type == "passphrase"
                 ? VaultCryptography.CreatePassphraseSlot(newPassphrase, _dek.Bytes, Argon2Parameters.Default)
                 : RewrapCombinedSlot(slot, newPassphrase, hardwareSecret!);
         }
+        _header.Slots.Clear();
+        _header.Slots.AddRange(slots);
         PersistHeader(_connection, _header);
     }
 

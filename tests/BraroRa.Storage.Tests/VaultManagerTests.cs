@@ -68,6 +68,11 @@ public sealed class VaultManagerTests : IDisposable
         Assert.Equal([9, 8], v.Artifacts.GetBytes(Assert.Single(v.Artifacts.GetAll()).Id));
         Assert.Equal("Anna", Assert.Single(v.Entities.GetForConversation(convo.Id)).Display);
         Assert.True(v.VerifyIntegrity().IsIntact);
+
+        var entities = v.Entities;
+        v.Lock();
+        Assert.Equal("The vault is locked.",
+            Assert.Throws<InvalidOperationException>(() => entities.GetForConversation(convo.Id)).Message);
     }
 
     [Fact]
@@ -120,6 +125,27 @@ public sealed class VaultManagerTests : IDisposable
         Assert.Throws<VaultAuthenticationException>(() => _manager.OpenVault(PathOf("a.vault"), Phrase("first")));
         using var v = _manager.OpenVault(PathOf("a.vault"), Phrase("second"));
         Assert.Equal("Sage", Assert.Single(v.Personas.GetAll()).Name);
+    }
+
+    [Fact]
+    public void PassphraseChangeThatLacksASecondKeyChangesNoSlot()
+    {
+        var second = new HardwareKeyEnrollment
+        {
+            Credential = new HardwareKeyCredential { CredentialId = [5, 6], RelyingPartyId = "brarora", HmacSalt = [7], Label = "spare" },
+            Secret = new byte[32],
+        };
+        byte[] FirstKeyOnly(HardwareKeyCredential c) =>
+            c.CredentialId.SequenceEqual(Key.Credential.CredentialId) ? new byte[32] : throw new VaultAuthenticationException();
+        using (var s = Create())
+        {
+            s.ChangeUnlockMode(new UnlockModeChange { Target = UnlockMode.PassphraseAndHardwareKey, NewHardwareKey = Key }, Phrase("first"));
+            s.EnrollHardwareKey(second, "first".ToCharArray(), KeySecret);
+            Assert.Throws<VaultAuthenticationException>(() =>
+                s.ChangePassphrase("first".ToCharArray(), "second".ToCharArray(), FirstKeyOnly));
+            s.RemoveHardwareKey([5, 6]);
+        }
+        _manager.OpenVault(PathOf("a.vault"), new VaultFactors { Passphrase = "first".ToCharArray(), HardwareSecret = KeySecret }).Dispose();
     }
 
     [Fact]
