@@ -34,7 +34,7 @@ internal static class WebAuthnInterop
     internal const int CoseAlgorithmRsassaPkcs1V15WithSha256 = -257;
 
     internal const uint AttachmentCrossPlatform = 2; // WEBAUTHN_AUTHENTICATOR_ATTACHMENT_CROSS_PLATFORM
-    internal const uint UserVerificationRequired = 2; // WEBAUTHN_USER_VERIFICATION_REQUIREMENT_REQUIRED
+    internal const uint UserVerificationRequired = 1; // WEBAUTHN_USER_VERIFICATION_REQUIREMENT_REQUIRED
     internal const uint AttestationNone = 1; // WEBAUTHN_ATTESTATION_CONVEYANCE_PREFERENCE_NONE
     internal const uint LargeBlobOperationNone = 0; // WEBAUTHN_LARGE_BLOB_OPERATION_NONE
 
@@ -81,12 +81,11 @@ internal static class WebAuthnInterop
     internal static extern void FreeAssertion(nint assertion);
 
     /// <summary>
-    /// The returned string is marshalled and the native pointer handed to the marshaller's free;
-    /// callers guard against failure.
+    /// The returned string is static and owned by the API, so the pointer is read by the caller
+    /// and never freed; callers guard against failure.
     /// </summary>
     [DllImport(Dll, EntryPoint = "WebAuthNGetErrorName", CharSet = CharSet.Unicode)]
-    [return: MarshalAs(UnmanagedType.LPWStr)]
-    internal static extern string GetErrorName(int hr);
+    internal static extern nint GetErrorName(int hr);
 
     /// <summary>
     /// Field order and types must mirror the native struct exactly, because PtrToStructure reads it

@@ -466,7 +466,7 @@ public sealed class WindowsHardwareKeyService : IHardwareKeyService
         // error.
         try
         {
-            return WebAuthnInterop.GetErrorName(hr);
+            return Marshal.PtrToStringUni(WebAuthnInterop.GetErrorName(hr)) ?? "unknown error";
         }
         catch
         {
@@ -481,6 +481,7 @@ public sealed class WindowsHardwareKeyService : IHardwareKeyService
     private sealed class NativeArena : IDisposable
     {
         private readonly List<nint> _blocks = [];
+        private readonly List<Action> _structures = [];
 
         public nint Bytes(byte[] value)
         {
@@ -515,8 +516,10 @@ public sealed class WindowsHardwareKeyService : IHardwareKeyService
             for (var i = 0; i < items.Length; i++)
             {
                 // fDeleteOld is false because the block is fresh; the native strings this marshals
-                // for string fields are not freed by Dispose.
-                Marshal.StructureToPtr(items[i], ptr + (i * size), false);
+                // for string fields are freed by Dispose, before the block itself.
+                var at = ptr + (i * size);
+                Marshal.StructureToPtr(items[i], at, false);
+                _structures.Add(() => Marshal.DestroyStructure<T>(at));
             }
 
             return ptr;
@@ -524,6 +527,12 @@ public sealed class WindowsHardwareKeyService : IHardwareKeyService
 
         public void Dispose()
         {
+            foreach (var destroy in _structures)
+            {
+                destroy();
+            }
+
+            _structures.Clear();
             foreach (var ptr in _blocks)
             {
                 Marshal.FreeHGlobal(ptr);
