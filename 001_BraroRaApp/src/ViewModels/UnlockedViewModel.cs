@@ -446,9 +446,13 @@ public partial class UnlockedViewModel : ViewModelBase, IDisposable
             // Only reached when LoadAsync returned; a failed or cancelled load records no size.
             RememberModelSize(session, settings.ActiveModelFileName, size);
         }
-        catch
+        catch (Exception ex)
         {
-            // Leave the model unloaded; the status line reflects the failure.
+            // Leave the model unloaded. A throw before the engine changed state (the file gone
+            // since it was located) raises nothing, so the status line is told here; a cancelled
+            // load stays quiet.
+            if (ex is not OperationCanceledException && _engine.State != ModelLoadState.Failed)
+                ModelStatus = $"Couldn't load {settings.ActiveModelFileName}: {ex.Message}";
         }
     }
 
