@@ -136,6 +136,8 @@ public class AppStartTests
             nav.NavigateTo(sp.GetRequiredService<OnboardingViewModel>());
             lockIt();
             await Until(() => !host.IsOpen && nav.CurrentViewModel is WelcomeViewModel);
+            // The crash handler posts its welcome after the lock's own: read the notice once both have run.
+            Dispatcher.UIThread.RunJobs();
             return ((WelcomeViewModel)nav.CurrentViewModel!).Notice;
         }
 
