@@ -157,7 +157,7 @@ public partial class ChatView : UserControl
                         Text = "Delete this entry for good?",
                         FontSize = 11,
                         VerticalAlignment = VerticalAlignment.Center,
-                        Foreground = new ImmutableSolidColorBrush(0xFFE67E22),
+                        Foreground = WarningOrange,
                     },
                     new Button
                     {
