@@ -150,7 +150,7 @@ public class App : Application
             // in the splash path fails.
             try
             {
-                var splash = new BraroRa.App.Views.SplashWindow();
+                var splash = new SplashWindow();
                 splash.Show();
                 DispatcherTimer.RunOnce(() =>
                 {
@@ -218,7 +218,7 @@ public class App : Application
             new ImageGeneratorRegistry(new IImageGenerator[] { new BuiltInImageGenerator() }));
         services.AddSingleton<IImageService, ImageService>();
         services.AddSingleton<INavigationService, NavigationService>();
-        // The opaque catalog router: one navigable route per vault entry — plain or hidden.
+        // Where an opened vault goes next: choosing a model, assigning memories, or the diary.
         services.AddSingleton<IVaultEntryRouter, VaultEntryRouter>();
         // The owner is read lazily for the same reason, so it can be null before the main window
         // is shown.
@@ -234,7 +234,7 @@ public class App : Application
         services.AddTransient<AssignMemoriesViewModel>();
         services.AddTransient<UnlockedViewModel>();
         services.AddTransient<SettingsViewModel>();
-        // Model Setup's random-traits step wants a *fresh* view model per invocation: a factory, not a
+        // Choosing a model wants a *fresh* view model per invocation: a factory, not a
         // shared singleton.
         services.AddTransient<Func<ChooseModelViewModel>>(sp => () => sp.GetRequiredService<ChooseModelViewModel>());
 

@@ -1,7 +1,7 @@
 namespace BraroRa.App;
 
 /// <summary>
-/// Compile-time switches for the optional modalities (ADR 0016). Image generation
+/// Compile-time switches for the optional modalities. Image generation
 /// stays off until someone builds and verifies a stable-diffusion.cpp module.
 /// </summary>
 internal static class FeatureFlags

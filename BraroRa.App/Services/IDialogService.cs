@@ -25,6 +25,6 @@ public interface IDialogService
     /// <summary>An open-file picker for an archive (to import from).</summary>
     Task<string?> PickArchiveOpenPathAsync();
 
-    /// <summary>A save-file picker for a recovery-envelope backup key (to back up to).</summary>
+    /// <summary>A save-file picker for a backup copy of the vault (to back up to).</summary>
     Task<string?> PickBackupSavePathAsync(string suggestedBaseName);
 }

@@ -5,9 +5,9 @@ using BraroRa.Core.Retrieval;
 namespace BraroRa.App.Services;
 
 /// <summary>
-/// The memory layer (ADR 0035): builds each turn's memory + conversation-context block,
+/// The memory layer: builds each turn's memory + conversation-context block,
 /// forgets on command, distils on demand, and moves things between memory scopes. Sits
-/// between the chat UI and the <c>IVaultSession</c>/<c>ISearchIndex</c>.
+/// between the chat UI and the <c>IVaultSession</c>.
 /// </summary>
 public interface IMemoryService
 {

@@ -3,7 +3,7 @@ using BraroRa.App.ViewModels;
 namespace BraroRa.App.Services;
 
 /// <summary>
-///   Discovers, loads and remembers GGUF models (ADR 0034).
+///   Discovers, loads and remembers GGUF models.
 /// </summary>
 public interface IModelSetupService
 {

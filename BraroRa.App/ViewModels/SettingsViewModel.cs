@@ -6,6 +6,7 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BraroRa.App.Services;
@@ -245,17 +246,17 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     public PassphraseSuggestion ChangeSuggestion { get; }
     public PassphraseSuggestion UnlockChangeSuggestion { get; }
     public bool CanManageHardwareKeys => _host.Current is { IsLocked: false } session
-        && session.Unlock.Mode != UnlockMode.Passphrase;
+        && session.UnlockRequirements.Mode != UnlockMode.Passphrase;
 
     public bool HasPassphrase => _host.Current is { IsLocked: false } session
-        && session.Unlock.NeedsPassphrase;
+        && session.UnlockRequirements.NeedsPassphrase;
 
     /// <summary>
     /// This is true when no passphrase exists and exactly one key is enrolled. Removing that key
     /// would leave no way to open the vault.
     /// </summary>
     public bool HardwareKeyIsOnlyWayIn => _host.Current is { IsLocked: false } session
-        && !session.Unlock.NeedsPassphrase && HardwareKeys.Count == 1;
+        && !session.UnlockRequirements.NeedsPassphrase && HardwareKeys.Count == 1;
 
     private void RefreshHardwareKeys()
     {
@@ -499,7 +500,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     }
 
     private void OnEngineStateChanged(ModelLoadState state) =>
-        global::Avalonia.Threading.Dispatcher.UIThread.Post(() => UpdateModelState(state));
+        Dispatcher.UIThread.Post(() => UpdateModelState(state));
 
     private void UpdateModelState(ModelLoadState state)
     {
@@ -547,7 +548,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
         try
         {
             // On a two-factor vault the key has to be touched as well, so say so before the work starts.
-            bool twoFactor = session.Unlock.Mode == UnlockMode.PassphraseAndHardwareKey;
+            bool twoFactor = session.UnlockRequirements.Mode == UnlockMode.PassphraseAndHardwareKey;
             if (twoFactor) HardwareStatus = "Touch your security key to confirm…";
 
             current = CurrentPassphrase.ToCharArray();
@@ -597,7 +598,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
         char[]? passphrase = null;
         try
         {
-            bool twoFactor = session.Unlock.Mode == UnlockMode.PassphraseAndHardwareKey;
+            bool twoFactor = session.UnlockRequirements.Mode == UnlockMode.PassphraseAndHardwareKey;
             // A two-factor vault needs the passphrase before any key is touched. This check comes
             // first so the user is not asked to touch a key for an attempt that cannot succeed.
             if (twoFactor && CurrentPassphrase.Length == 0)
@@ -694,7 +695,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
         {
             if (_host.Current is not { IsLocked: false } session) return "";
             int keys = HardwareKeys.Count;
-            var now = session.Unlock.Mode switch
+            var now = session.UnlockRequirements.Mode switch
             {
                 UnlockMode.HardwareKey => keys == 1
                     ? "Your security key opens this vault."
@@ -706,7 +707,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
             };
             // Key-only mode that still needs a passphrase means a backup passphrase is kept, and
             // it opens the vault alone.
-            return session.Unlock is { Mode: UnlockMode.HardwareKey, NeedsPassphrase: true }
+            return session.UnlockRequirements is { Mode: UnlockMode.HardwareKey, NeedsPassphrase: true }
                 ? now + " A backup passphrase also opens it on its own."
                 : now;
         }
@@ -750,14 +751,14 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
                     else
                     {
                         effect.Add("Only the security key will open this vault.");
-                        if (session.Unlock.NeedsPassphrase)
+                        if (session.UnlockRequirements.NeedsPassphrase)
                             effect.Add("The passphrase will stop working.");
                         effect.Add("Lose the key with no other key enrolled and the vault is gone — there is no recovery.");
                     }
                     break;
                 case UnlockMode.PassphraseAndHardwareKey:
                     effect.Add("The passphrase and a security key will both be needed. Neither will open this vault alone.");
-                    if (session.Unlock is { Mode: UnlockMode.HardwareKey, NeedsPassphrase: true })
+                    if (session.UnlockRequirements is { Mode: UnlockMode.HardwareKey, NeedsPassphrase: true })
                         effect.Add("The backup passphrase will stop opening it on its own.");
                     break;
             }
@@ -789,18 +790,18 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
             // Choosing the current mode counts as no change. The exception is key-only mode where
             // the backup-passphrase choice differs from what the vault has now. Entering a new
             // passphrase turns the same mode into a passphrase change, so it is allowed.
-            if (target.Mode == session.Unlock.Mode
-                && (target.Mode != UnlockMode.HardwareKey || KeepPassphraseAsBackup == session.Unlock.NeedsPassphrase))
+            if (target.Mode == session.UnlockRequirements.Mode
+                && (target.Mode != UnlockMode.HardwareKey || KeepPassphraseAsBackup == session.UnlockRequirements.NeedsPassphrase))
                 if (!changingPassphrase)
                     return "This vault already opens that way.";
 
             // The checks run in order and return the first problem found. Proof of the current
             // passphrase is asked for only when the vault has one.
-            if (session.Unlock.NeedsPassphrase && UnlockChangeCurrentPassphrase.Length == 0)
+            if (session.UnlockRequirements.NeedsPassphrase && UnlockChangeCurrentPassphrase.Length == 0)
                 return "Enter this vault's current passphrase, so it can be proved you can already open it.";
             // For example, moving from key-only with no backup to passphrase-and-key requires a
             // new passphrase of at least 8 characters, since there is none to keep.
-            if (UnlockChangeWantsPassphrase && !session.Unlock.NeedsPassphrase && UnlockChangeNewPassphrase.Length < 8)
+            if (UnlockChangeWantsPassphrase && !session.UnlockRequirements.NeedsPassphrase && UnlockChangeNewPassphrase.Length < 8)
                 return "Choose a passphrase of at least 8 characters — this vault has none to carry over.";
             if (changingPassphrase && UnlockChangeNewPassphrase.Length < 8)
                 return "The new passphrase needs at least 8 characters.";
@@ -841,7 +842,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
                 HardwareStatus = "Insert the new key and touch it…";
                 enrollment = await Task.Run(() => _hardwareKeys.Enroll("Security key"));
             }
-            if (session.Unlock.NeedsPassphrase) current = UnlockChangeCurrentPassphrase.ToCharArray();
+            if (session.UnlockRequirements.NeedsPassphrase) current = UnlockChangeCurrentPassphrase.ToCharArray();
             if (UnlockChangeWantsPassphrase && UnlockChangeNewPassphrase.Length > 0) next = UnlockChangeNewPassphrase.ToCharArray();
             HardwareSecretResolver? resolver = null;
             if (HardwareKeys.Count > 0)

@@ -98,10 +98,10 @@ public partial class UnlockedViewModel : ViewModelBase, IDisposable
     {
         get
         {
-            var title = PendingDelete;
+            var conversation = PendingDelete;
             // A blank title is shown as "Untitled conversation" so the question never quotes an
             // empty name.
-            return title == null ? "" : $"Delete “{(string.IsNullOrWhiteSpace(title.Title) ? "Untitled conversation" : title.Title)}” for good?";
+            return conversation == null ? "" : $"Delete “{(string.IsNullOrWhiteSpace(conversation.Title) ? "Untitled conversation" : conversation.Title)}” for good?";
         }
     }
 
@@ -223,7 +223,7 @@ public partial class UnlockedViewModel : ViewModelBase, IDisposable
 
         // The preselected persona comes from the profile of the model that is actually loaded.
         var fileName = _engine.ActiveModel?.FileName;
-        var defaultPersonaId = fileName == null ? null as long? : settings.ProfileFor(fileName).DefaultPersonaId;
+        var defaultPersonaId = fileName == null ? null : settings.ProfileFor(fileName).DefaultPersonaId;
         _pendingNew = new NewConversationViewModel(session.Personas.GetAll(), CreateConversation, CancelNew, defaultPersonaId);
         // Cleared before the form is shown so no sidebar row stays highlighted; the change handler
         // ignores null, so it won't replace the form with a chat.
@@ -410,23 +410,22 @@ public partial class UnlockedViewModel : ViewModelBase, IDisposable
     {
         var session = _host.Current;
         if (session == null || session.IsLocked) return;
-        var s = session.Settings.Get();
-        if (string.IsNullOrWhiteSpace(s.ActiveModelFileName)) return;
+        var settings = session.Settings.Get();
+        if (string.IsNullOrWhiteSpace(settings.ActiveModelFileName)) return;
         // Decided by the *engine*, never by the view model's holding reference. Any action
         // that unloads the engine's model leaves this stale, and reading it then is what
         // produces the seeming contradiction of a "Loaded" engine next to Unload and
         // Download inactive.
-        if (_engine.State == ModelLoadState.Loaded && _engine.ActiveModel?.FileName == s.ActiveModelFileName
-            && LoadedAsConfigured(s))
+        if (_engine.State == ModelLoadState.Loaded && _engine.ActiveModel?.FileName == settings.ActiveModelFileName
+            && LoadedAsConfigured(settings))
             return;
-        var settings = s;
         var path = ResolveModelPath(session.FilePath, settings);
         // No model path means no load attempt; the missing name drives the "Choose folder…" button
         // instead.
         if (path == null)
         {
-            MissingModelFileName = s.ActiveModelFileName;
-            ModelStatus = $"Can't find {s.ActiveModelFileName} on this machine";
+            MissingModelFileName = settings.ActiveModelFileName;
+            ModelStatus = $"Can't find {settings.ActiveModelFileName} on this machine";
             return;
         }
         // Cleared once the file is found, so the button goes away.
