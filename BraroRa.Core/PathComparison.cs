@@ -5,7 +5,7 @@ namespace BraroRa.Core;
 /// letter case are the same file. Case-insensitive where the file system is, and case-sensitive where it
 /// is not, so that no two different files are ever treated as one.
 ///
-/// Windows and macOS file systems are case-insensitive, so <c>Backup.mytdb</c> and <c>backup.mytdb</c>
+/// Windows and macOS file systems are case-insensitive, so <c>Backup.vault</c> and <c>backup.vault</c>
 /// are one file and their paths compare case-insensitively. Linux file systems are case-sensitive.
 /// </summary>
 public static class PathComparison

@@ -28,7 +28,7 @@ public static class LoadedModelMemory
         }
         // Without a pre-load reading that knows its budget, there is nothing to cap the raise
         // against, so the reading passes through unchanged.
-        if (!current.BudgetKnown || loaded?.DeviceBeforeLoad is not { BudgetKnown: true } before || !before.BudgetKnown)
+        if (!current.BudgetKnown || loaded?.DeviceBeforeLoad is not { BudgetKnown: true } before)
         {
             return now;
         }

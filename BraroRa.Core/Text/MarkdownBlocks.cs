@@ -176,7 +176,7 @@ public static class MarkdownBlocks
         var topIndent = IndentOf(lines[i]);
         var stack = new List<int> { topIndent };
         // The top level's kind is fixed by the first item: true only if it is numbered.
-        var first = IsItem(lines[i], out _, out var firstOrdered, out _) && firstOrdered;
+        var topOrdered = IsItem(lines[i], out _, out var firstOrdered, out _) && firstOrdered;
 
         while (i < lines.Length)
         {
@@ -211,7 +211,7 @@ public static class MarkdownBlocks
                 var depth = DepthFor(stack, indent);
 
                 // Switching between bullets and numbers at the top level starts a new list.
-                if (depth == 0 && ordered != first)
+                if (depth == 0 && ordered != topOrdered)
                 {
                     break;
                 }

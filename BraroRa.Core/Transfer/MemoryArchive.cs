@@ -25,7 +25,7 @@ public static class MemoryArchive
             .Where(m => IsPortable(m.Kind) && !string.IsNullOrWhiteSpace(m.Text))
             .Select(m => new PortableMemory(m.Kind, m.Text, m.CreatedUtc))
             .ToList();
-        return new PortableArchive(1, exportedUtc, portable);
+        return new PortableArchive(PortableArchive.CurrentVersion, exportedUtc, portable);
     }
 
     /// <summary>
