@@ -22,13 +22,13 @@ public static class PortableArchiveCrypto
 
     public static byte[] Seal(ReadOnlySpan<byte> payload, char[] passphrase)
     {
-        using var dek = SecureKey.Random(VaultCryptography.HardwareSecretSize);
+        using var dek = SecureKey.Random(AesGcmCipher.KeySize);
         var passphraseSlot = VaultCryptography.CreatePassphraseSlot(passphrase, dek.Bytes, Argon2Parameters.Default);
 
         var header = new VaultHeader
         {
             FormatVersion = VaultHeader.CurrentFormatVersion,
-            CipherAlgorithm = "aes-256-gcm-v1",
+            CipherAlgorithm = CryptoAlgorithms.Cipher_Aes256Gcm_v1,
             Mode = UnlockMode.Passphrase,
             Slots = new List<KeySlot> { passphraseSlot },
         };

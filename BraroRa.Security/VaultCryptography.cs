@@ -35,14 +35,14 @@ public static class VaultCryptography
     public static (VaultHeader header, SecureKey dek) CreatePassphraseVault(char[] passphrase, UnlockMode mode)
     {
         // On success the caller owns the returned key and must dispose it.
-        var dek = SecureKey.Random(HardwareSecretSize);
+        var dek = SecureKey.Random(AesGcmCipher.KeySize);
         try
         {
             var slot = CreatePassphraseSlot(passphrase, dek.Bytes, Argon2Parameters.Default);
             var header = new VaultHeader
             {
                 FormatVersion = VaultHeader.CurrentFormatVersion,
-                CipherAlgorithm = "aes-256-gcm-v1",
+                CipherAlgorithm = CryptoAlgorithms.Cipher_Aes256Gcm_v1,
                 Mode = mode,
                 Slots = new List<KeySlot> { slot },
             };
@@ -68,7 +68,7 @@ public static class VaultCryptography
         // Runs first so the null-forgiving reads of passphrase and hardware key below rely on it.
         options.Validate();
 
-        var dek = SecureKey.Random(HardwareSecretSize);
+        var dek = SecureKey.Random(AesGcmCipher.KeySize);
         try
         {
             var slots = new List<KeySlot>();
@@ -104,7 +104,7 @@ public static class VaultCryptography
             var header = new VaultHeader
             {
                 FormatVersion = VaultHeader.CurrentFormatVersion,
-                CipherAlgorithm = "aes-256-gcm-v1",
+                CipherAlgorithm = CryptoAlgorithms.Cipher_Aes256Gcm_v1,
                 Mode = options.Mode,
                 Slots = slots,
             };
@@ -128,7 +128,7 @@ public static class VaultCryptography
         return new KeySlot
         {
             Type = KeySlot.TypePassphrase,
-            KdfAlgorithm = "argon2id-v1",
+            KdfAlgorithm = CryptoAlgorithms.Kdf_Argon2id_v1,
             KdfSalt = salt,
             Kdf = kdf,
             WrappedDek = AesGcmCipher.Encrypt(kek.Bytes, dek),
@@ -151,7 +151,7 @@ public static class VaultCryptography
         return new KeySlot
         {
             Type = KeySlot.TypeHardwareKey,
-            KdfAlgorithm = "hardware-hkdf-sha256-v1",
+            KdfAlgorithm = CryptoAlgorithms.Kdf_HardwareHkdfSha256_v1,
             KdfSalt = salt,
             Kdf = null,
             Hardware = enrollment.Credential,
@@ -174,7 +174,7 @@ public static class VaultCryptography
         return new KeySlot
         {
             Type = KeySlot.TypePassphraseAndHardwareKey,
-            KdfAlgorithm = "argon2id-and-hardware-hkdf-sha256-v1",
+            KdfAlgorithm = CryptoAlgorithms.Kdf_Argon2idAndHardwareHkdfSha256_v1,
             KdfSalt = salt,
             Kdf = kdf,
             Hardware = enrollment.Credential,
@@ -333,7 +333,7 @@ public static class VaultCryptography
                 Iterations = p.Iterations,
                 MemorySize = p.MemoryKiB,
             };
-            kekBytes = kdf.GetBytes(HardwareSecretSize);
+            kekBytes = kdf.GetBytes(AesGcmCipher.KeySize);
             return SecureKey.CopyFrom(kekBytes);
         }
         finally
@@ -349,7 +349,7 @@ public static class VaultCryptography
     /// <summary>KEK for a hardware-key slot: HKDF(device secret, salt, info=hardware).</summary>
     private static SecureKey DeriveHardwareKek(ReadOnlySpan<byte> hardwareSecret, byte[] salt)
     {
-        var kek = new byte[HardwareSecretSize];
+        var kek = new byte[AesGcmCipher.KeySize];
         try
         {
             HKDF.DeriveKey(HashAlgorithmName.SHA256, hardwareSecret, kek, salt, HardwareInfo);
@@ -373,7 +373,7 @@ public static class VaultCryptography
         // Input is the 32-byte passphrase KEK followed by the 32-byte device secret, 64 bytes in
         // all.
         var inputKeyMaterial = new byte[passphraseKek.Length + hardwareSecret.Length];
-        var kek = new byte[HardwareSecretSize];
+        var kek = new byte[AesGcmCipher.KeySize];
         try
         {
             passphraseKek.Bytes.CopyTo(inputKeyMaterial);

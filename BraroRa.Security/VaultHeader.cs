@@ -97,16 +97,17 @@ public static class VaultHeaderSerializer
             throw new InvalidOperationException("Vault header could not be read.");
         }
 
-        Require(header.CipherAlgorithm == "aes-256-gcm-v1");
+        Require(header.CipherAlgorithm == CryptoAlgorithms.Cipher_Aes256Gcm_v1);
 
         foreach (var slot in header.Slots)
         {
             // Type and KDF name are checked independently, so their pairing is not enforced here.
             Require(slot.Type is KeySlot.TypePassphrase or KeySlot.TypeHardwareKey or KeySlot.TypePassphraseAndHardwareKey);
-            Require(slot.KdfAlgorithm is "argon2id-v1" or "hardware-hkdf-sha256-v1" or "argon2id-and-hardware-hkdf-sha256-v1");
+            Require(slot.KdfAlgorithm is CryptoAlgorithms.Kdf_Argon2id_v1 or CryptoAlgorithms.Kdf_HardwareHkdfSha256_v1
+                or CryptoAlgorithms.Kdf_Argon2idAndHardwareHkdfSha256_v1);
             Require(slot.KdfSalt is { Length: >= 8 and <= 64 });
             // 28 is the smallest valid AES-GCM blob: 12-byte nonce plus 16-byte tag.
-            Require(slot.WrappedDek is { Length: >= 28 and <= 4096 });
+            Require(slot.WrappedDek is { Length: >= AesGcmCipher.NonceSize + AesGcmCipher.TagSize and <= 4096 });
 
             // Null KDF and hardware fields pass; unwrapping skips slots whose type needs them.
             if (slot.Kdf is { } kdf)

@@ -196,12 +196,12 @@ public sealed class WindowsHardwareKeyService : IHardwareKeyService
             var clientData = BuildClientData(arena, "webauthn.create");
             // The extension payload is a 4-byte value of 1, the boolean that turns hmac-secret on
             // for the new credential; cbExtension must match its size.
-            var prf = arena.Struct(1);
+            var hmacSecretOn = arena.Int32(1);
             var extension = new WebAuthnInterop.Extension
             {
                 pwszExtensionIdentifier = WebAuthnInterop.ExtensionHmacSecret,
                 cbExtension = 4,
-                pvExtension = prf,
+                pvExtension = hmacSecretOn,
             };
 
             // No exclude list, so enrolling the same key twice makes a second, independent
@@ -441,12 +441,12 @@ public sealed class WindowsHardwareKeyService : IHardwareKeyService
     {
         // "Not found" and the cancellations count as a failed authentication; a full key and
         // everything else are reported as the key being unusable.
-        var exception = hr switch
+        return hr switch
         {
             WebAuthnInterop.NteNotFound
                 or WebAuthnInterop.NteUserCancelled
                 or WebAuthnInterop.ErrorCancelled
-                => (Exception)new VaultAuthenticationException(),
+                => new VaultAuthenticationException(),
             WebAuthnInterop.NteTokenKeysetStorageFull
                 => new HardwareKeyUnavailableException(
                     "This security key is full and cannot store another credential."),
@@ -456,8 +456,6 @@ public sealed class WindowsHardwareKeyService : IHardwareKeyService
                     ? "while enrolling the key."
                     : "while reading the key.")),
         };
-
-        return exception;
     }
 
     private static string SafeErrorName(int hr)
@@ -495,9 +493,9 @@ public sealed class WindowsHardwareKeyService : IHardwareKeyService
         }
 
         /// <summary>
-        /// Despite the name, this writes one 32-bit integer.
+        /// Writes one 32-bit integer.
         /// </summary>
-        public nint Struct(int value)
+        public nint Int32(int value)
         {
             var ptr = Marshal.AllocHGlobal(4);
             _blocks.Add(ptr);
