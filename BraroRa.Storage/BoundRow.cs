@@ -50,11 +50,11 @@ internal static class BoundRow
 
         // Parameter numbering runs through plain columns then encrypted ones, matching the column
         // list order built above.
-        int p0 = 0;
+        int index = 0;
         foreach ((string _, object? value) in plain)
-            command.Parameters.AddWithValue($"@p{p0++}", value);
-        foreach ((string _, Func<BlobBinding, byte[]> _2) in encrypted)
-            command.Parameters.AddWithValue($"@p{p0++}", Array.Empty<byte>());
+            command.Parameters.AddWithValue($"@p{index++}", value);
+        foreach (var _ in encrypted)
+            command.Parameters.AddWithValue($"@p{index++}", Array.Empty<byte>());
 
         // The INSERT and SELECT run as one command on this connection, so the rowid read back is
         // the one just inserted.

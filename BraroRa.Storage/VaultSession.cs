@@ -70,7 +70,7 @@ internal sealed class VaultSession : IVaultSession
     /// This is built fresh from the current header on every read, so it reflects changes to the
     /// mode or the slots at once.
     /// </summary>
-    public VaultUnlockRequirements Unlock =>
+    public VaultUnlockRequirements UnlockRequirements =>
         new(_header.Mode,
             _header.Slots.Any(s => s.UsesPassphrase),
             _header.Slots.Any(s => s.UsesHardwareKey));
@@ -405,7 +405,7 @@ internal sealed class VaultSession : IVaultSession
             // Passphrase-only slots are created fresh; combined slots are rewrapped with their own
             // key secret so the key stays enrolled. Slots that use only a key are left as they
             // are.
-            slots[i] = slot.Type == "passphrase"
+            slots[i] = slot.Type == KeySlot.TypePassphrase
                 ? VaultCryptography.CreatePassphraseSlot(newPassphrase, _dek.Bytes, Argon2Parameters.Default)
                 : RewrapCombinedSlot(slot, newPassphrase, hardwareSecret!);
         }

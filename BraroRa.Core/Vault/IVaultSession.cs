@@ -34,7 +34,7 @@ public interface IVaultSession : IDisposable
     /// What the vault currently requires to unlock. Changed through
     /// <see cref="ChangeUnlockMode"/>.
     /// </summary>
-    VaultUnlockRequirements Unlock { get; }
+    VaultUnlockRequirements UnlockRequirements { get; }
 
     /// <summary>Every enrolled hardware key.</summary>
     IReadOnlyList<HardwareKeyCredential> HardwareKeys { get; }

@@ -43,12 +43,12 @@ public sealed class SettingsTests : VaultTestBase
         using var settings = Settings();
 
         await Change(settings, UnlockMode.HardwareKey, backup: true);
-        Assert.Equal((new VaultUnlockRequirements(UnlockMode.HardwareKey, true, true), 1), (Session.Unlock, Session.HardwareKeys.Count));
+        Assert.Equal((new VaultUnlockRequirements(UnlockMode.HardwareKey, true, true), 1), (Session.UnlockRequirements, Session.HardwareKeys.Count));
         Assert.StartsWith("Changed. Your security key opens this vault. A backup passphrase", settings.Message);
         await Change(settings, UnlockMode.PassphraseAndHardwareKey);
-        Assert.Equal(UnlockMode.PassphraseAndHardwareKey, Session.Unlock.Mode);
+        Assert.Equal(UnlockMode.PassphraseAndHardwareKey, Session.UnlockRequirements.Mode);
         await Change(settings, UnlockMode.Passphrase);
-        Assert.Equal((UnlockMode.Passphrase, 0), (Session.Unlock.Mode, Session.HardwareKeys.Count));
+        Assert.Equal((UnlockMode.Passphrase, 0), (Session.UnlockRequirements.Mode, Session.HardwareKeys.Count));
 
         _host.Lock();
         Manager.OpenVault(VaultPath, VaultFactors.FromPassphrase(Passphrase.ToCharArray())).Dispose();
